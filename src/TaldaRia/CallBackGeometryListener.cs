@@ -2,6 +2,7 @@ using Autodesk.Navisworks.Api.Interop.ComApi;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using VEOModelExporter_Cs;
 
 namespace TaldaRia
 {
@@ -11,7 +12,7 @@ namespace TaldaRia
     /// </summary>
     internal class CallBackGeometryListener : InwSimplePrimitivesCB
     {
-        private RALDEVANModelExporter exporter;
+        private VEOModelExporter exporter;
 
         private Guid primaryMeshId;
         /// <summary>
@@ -22,7 +23,7 @@ namespace TaldaRia
         private Matrix vertTrans = Matrix.Identity;
         private Matrix normTrans = Matrix.Identity;
 
-        public CallBackGeometryListener(RALDEVANModelExporter exporter, Guid meshId, Dictionary<Color, Guid> color2mesh)
+        public CallBackGeometryListener(VEOModelExporter exporter, Guid meshId, Dictionary<Color, Guid> color2mesh)
         {
             this.exporter = exporter;
             primaryMeshId = meshId;

@@ -641,7 +641,7 @@ namespace TaldaRia
                     // logged.
                     if (item.InstanceGuid != System.Guid.Empty && itemId!= item.InstanceGuid )
                     {
-                        string fullpath = fullObjectPathName(parentId) + itemName(item);
+                        string fullpath = fullObjectPathName(parentId) + "/" + itemName(item);
                         exporter.LogInfo(fullpath + " has different GUID and InstanceGuid");
                         itemId = item.InstanceGuid;
                     }
@@ -901,7 +901,9 @@ namespace TaldaRia
 
                             if (currentGuidMap.Count > 0)
                             {
-                                exporter.ExportMesh(meshId);
+                                // Every colour sub-mesh is exported, the primary one among them.
+                                foreach (Guid colorMeshId in currentGuidMap.Values)
+                                    exporter.ExportMesh(colorMeshId);
                             }
                             else
                                 meshId = System.Guid.Empty;

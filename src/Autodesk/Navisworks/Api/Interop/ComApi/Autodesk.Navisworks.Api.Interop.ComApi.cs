@@ -11,7 +11,6 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
     //     through this matrix.
     [ComImport]
     [Guid("91E7D369-A6FC-40FF-A78B-4783B679443F")]
-    [TypeIdentifier]
     public interface InwLTransform3f3 : InwLTransform3f2
     {
         //
