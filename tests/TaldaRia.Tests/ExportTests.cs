@@ -65,6 +65,18 @@ namespace TaldaRia.Tests
         }
 
         [Fact]
+        public void TheStartExportsTheModelFilesNamedAndWantsOne()
+        {
+            string file = Path.Combine(folder, "start.xml");
+            File.WriteAllText(file, "<model><item name='Site'><item name='Wall'/></item></model>");
+
+            Assert.Equal(1, ExportModel.Program.Main(new string[0]));
+            Assert.Equal(0, ExportModel.Program.Main(new[] { file }));
+            XElement model = XDocument.Load(Path.Combine(folder, "out", "start.elralia.xml")).Root;
+            Assert.Equal("Wall", (string)model.Element("object").Attribute("name"));
+        }
+
+        [Fact]
         public void NamesFallBackAndHiddenItemsAreLeftOutWithTheirSubtree()
         {
             XElement model = export(
