@@ -68,9 +68,9 @@ namespace Autodesk.Navisworks.Api
             if (models.Count == 0)
                 Units = units;
 
-            Dictionary<string, List<InwSimpleVertex[]>> shapes = root.Elements("shape").ToDictionary(
+            Dictionary<string, Shape> shapes = root.Elements("shape").ToDictionary(
                 s => (string)s.Attribute("name"),
-                s => s.Elements("triangle").Select(t => t.Elements("vertex").Select(readVertex).ToArray()).ToList());
+                s => new Shape(s.Elements("triangle").Select(t => t.Elements("vertex").Select(readVertex).ToArray()).ToList()));
 
             Model model = new Model(this, fileName, readGuid(root, "guid"), readGuid(root, "sourceGuid"));
             model.RootItem = readItem(root.Element("item"), model, null, 0, shapes);
@@ -78,7 +78,7 @@ namespace Autodesk.Navisworks.Api
             return true;
         }
 
-        private static ModelItem readItem(XElement e, Model model, ModelItem parent, int index, Dictionary<string, List<InwSimpleVertex[]>> shapes)
+        private static ModelItem readItem(XElement e, Model model, ModelItem parent, int index, Dictionary<string, Shape> shapes)
         {
             ModelItem item = new ModelItem(model, parent, index)
             {
@@ -101,7 +101,12 @@ namespace Autodesk.Navisworks.Api
             foreach (XElement f in e.Elements("fragment"))
             {
                 double[] matrix = readNumbers(f, "matrix") ?? new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-                item.Fragments.Add(new InwOaFragment3(item, shapes[(string)f.Attribute("shape")], matrix));
+                Shape shape = shapes[(string)f.Attribute("shape")];
+                // Items are read depth first, each one's fragments before its children's: in
+                // document order.
+                InwOaFragment3 fragment = new InwOaFragment3(item, shape, matrix, model.FragmentCount++);
+                shape.Fragments.Add(fragment);
+                item.Fragments.Add(fragment);
             }
 
             if (item.Fragments.Count > 0)

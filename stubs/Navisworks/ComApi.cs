@@ -102,31 +102,52 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
         /// </summary>
         public IEnumerable<InwOaFragment3> Fragments()
         {
-            HashSet<List<InwSimpleVertex[]>> shapes = new HashSet<List<InwSimpleVertex[]>>(item.Fragments.Select(f => f.Shape));
-            ModelItem root = item.Model.RootItem;
-            return new[] { root }.Concat(root.Descendants)
-                .SelectMany(i => i.Fragments)
-                .Where(f => shapes.Contains(f.Shape))
+            return item.Fragments.Select(f => f.Shape).Distinct()
+                .SelectMany(s => s.Fragments)
+                .OrderBy(f => f.Order)
                 .ToList();
         }
     }
 
     /// <summary>
-    /// One drawing of a shape (a list of triangles) by an item, placed by its matrix.
+    /// Triangles drawn by one or more fragments.
+    /// </summary>
+    internal class Shape
+    {
+        internal readonly List<InwSimpleVertex[]> Triangles;
+        /// <summary>
+        /// The fragments that draw this shape, in document order.
+        /// </summary>
+        internal readonly List<InwOaFragment3> Fragments = new List<InwOaFragment3>();
+
+        internal Shape(List<InwSimpleVertex[]> triangles)
+        {
+            Triangles = triangles;
+        }
+    }
+
+    /// <summary>
+    /// One drawing of a shape by an item, placed by its matrix.
     /// </summary>
     public class InwOaFragment3
     {
         private readonly ModelItem item;
         private readonly double[] matrix;
 
-        internal InwOaFragment3(ModelItem item, List<InwSimpleVertex[]> shape, double[] matrix)
+        internal InwOaFragment3(ModelItem item, Shape shape, double[] matrix, int order)
         {
             this.item = item;
             Shape = shape;
             this.matrix = matrix;
+            Order = order;
         }
 
-        internal List<InwSimpleVertex[]> Shape { get; private set; }
+        internal Shape Shape { get; private set; }
+
+        /// <summary>
+        /// The position among the model's fragments, in document order.
+        /// </summary>
+        internal int Order { get; private set; }
 
         public InwOaPath path
         {
@@ -143,7 +164,7 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
         /// </summary>
         public void GenerateSimplePrimitives(nwEVertexProperty properties, InwSimplePrimitivesCB callback)
         {
-            foreach (InwSimpleVertex[] t in Shape)
+            foreach (InwSimpleVertex[] t in Shape.Triangles)
             {
                 callback.Triangle(t[0], t[1], t[2]);
             }

@@ -27,6 +27,11 @@ namespace Autodesk.Navisworks.Api
         public Guid SourceGuid { get; private set; }
 
         public ModelItem RootItem { get; internal set; }
+
+        /// <summary>
+        /// The fragments read so far, numbering them in document order.
+        /// </summary>
+        internal int FragmentCount;
     }
 
     public class ModelItem
