@@ -566,7 +566,7 @@ namespace TaldaRia
                     if (keyValues.ContainsKey(key))
                     {
                         string curVal = keyValues[key];
-                        if (!curVal.Contains(val))                     // hack to get around duplicate weighted values. shouldn't exist anymore in latest "1.4" versions
+                        if (!curVal.Split(new[] { " | " }, StringSplitOptions.None).Contains(val))                     // hack to get around duplicate weighted values. shouldn't exist anymore in latest "1.4" versions
                             keyValues[key] = curVal + " | " + val;
 
                     }
@@ -967,10 +967,9 @@ namespace TaldaRia
                     List<KeyValuePair<Guid, Dictionary<Color, Guid>>> newValue = new List<KeyValuePair<Guid, Dictionary<Color, Guid>>>();
                     foreach( Guid meshId in meshIds )
                     {
-                        if( meshId == Guid.Empty )
-                            continue;
-
-                        KeyValuePair<Guid, Dictionary<Color, Guid>> pair = new KeyValuePair<Guid, Dictionary<Color, Guid>>(meshId, guidMeshes[meshId]);
+                        // A fragment with no mesh keeps an empty slot, so each mesh's index stays
+                        // its fragment's matrix index.
+                        KeyValuePair<Guid, Dictionary<Color, Guid>> pair = new KeyValuePair<Guid, Dictionary<Color, Guid>>(meshId, meshId == Guid.Empty ? null : guidMeshes[meshId]);
                         newValue.Add(pair);
                     }
                     meshHash.Add(key, newValue);

@@ -218,6 +218,15 @@ namespace TaldaRia.Tests
             string[] meshes = model.Elements("mesh").Select(m => (string)m.Attribute("id")).ToArray();
             Assert.Equal(meshes.Concat(meshes), frags.Select(f => (string)f.Attribute("mesh")));
             Assert.Equal("1 0 0", xyz(model.Element("mesh").Elements("vertex").ElementAt(1)));
+
+            // A fragment that draws nothing still takes its place, so the next one keeps its transform.
+            model = export(
+                "<item name='Site'><item name='A'><fragment shape='E'/><fragment shape='T' matrix='1 0 0 0 0 1 0 0 0 0 1 0 1 2 3 1'/></item>"
+                + "<item name='B'><fragment shape='E'/><fragment shape='T' matrix='1 0 0 0 0 1 0 0 0 0 1 0 5 6 7 1'/></item></item>"
+                + "<shape name='E'/>" + Triangle).Single();
+
+            frags = model.Elements("object").Where(o => (string)o.Attribute("name") == "frag").ToArray();
+            Assert.Equal(new[] { "1 0 0 0 0 1 0 0 0 0 1 0 1 2 3 1", "1 0 0 0 0 1 0 0 0 0 1 0 5 6 7 1" }, frags.Select(f => (string)f.Attribute("transform")));
         }
 
         [Fact]
