@@ -508,7 +508,7 @@ namespace TaldaRia
             string nodeName;
             string spatialId = null;
             string elementId = null;
-            string osraid = null;
+            string entityHandle = null;
             
             // some properties have same name across categories but different values so have to track this per category
             // some categories have same names, but different value so have to track this per category
@@ -522,7 +522,7 @@ namespace TaldaRia
                 bool isSP3DCat = false;
                 bool isElemIdCat = false;
                 bool isElemCat = false;
-                bool isOSRACat = false;
+                bool isEntityHandleCat = false;
 
                 string catName = cat.DisplayName;
                 switch (catName)
@@ -537,7 +537,7 @@ namespace TaldaRia
                         isElemCat = true;
                         break;
                     case "Entity Handle":
-                        isOSRACat = true;
+                        isEntityHandleCat = true;
                         break;
                     case "SmartPlant 3D":
                         isSP3DCat = true;
@@ -573,7 +573,7 @@ namespace TaldaRia
                     else
                     {
                         // Only the first occurrence of a tracked key sets guid, spatialId,
-                        // elementId, ifcGuidValue or osraid.
+                        // elementId, ifcGuidValue or entityHandle.
                         keyValues.Add(key, val);
 
                         // category specific properties we need to track
@@ -612,11 +612,11 @@ namespace TaldaRia
                                 ifcGuidValue = val;
                             }
                         }
-                        else if (isOSRACat)
+                        else if (isEntityHandleCat)
                         {
                             if (key == "Value")
                             {
-                                osraid = val;
+                                entityHandle = val;
                             }
                         }
                     }
@@ -626,7 +626,7 @@ namespace TaldaRia
             if (itemId == Guid.Empty)
             {
                 // Option 1, Use this GUID as object id only when the Value of "Element ID" is available.
-                nodeName = spatialId ?? osraid ?? elementId ?? itemName(item);
+                nodeName = spatialId ?? entityHandle ?? elementId ?? itemName(item);
                 if (guid != null)
                 {
                     // A GUID property that does not parse fails the whole item; no fallback to
@@ -675,7 +675,7 @@ namespace TaldaRia
                     else if (item.InstanceGuid != System.Guid.Empty)
                         itemUniqueId = item.InstanceGuid.ToString();
                     else
-                        itemUniqueId = osraid ?? elementId;
+                        itemUniqueId = entityHandle ?? elementId;
                 }
 
                 // On a collision the id is rebuilt from parent id plus name. The first repeat uses
