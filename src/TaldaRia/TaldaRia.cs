@@ -686,8 +686,7 @@ namespace TaldaRia
                     string combostring = parentId.ToString() + nodeName;
                     if (itemNamesInParent.ContainsKey(combostring))
                     {
-                        int count;
-                        count = ++itemNamesInParent[combostring];
+                        int count = ++itemNamesInParent[combostring];
                         combostring = combostring + ">>" + count.ToString();
                     }
                     else
@@ -698,7 +697,7 @@ namespace TaldaRia
                     // Still colliding after renaming: the item is logged and skipped.
                     if (exporter.IdAlreadyExists(itemId))
                     {
-                        string curItem = fullObjectPathName(parentId) + "/" + itemName(item); ;
+                        string curItem = fullObjectPathName(parentId) + "/" + itemName(item);
                         string conflictItem = fullObjectPathName(itemId); 
 
                         exporter.LogError("cannot create " + curItem + " - it has same guid as: " + conflictItem);
@@ -731,16 +730,13 @@ namespace TaldaRia
         /// </summary>
         private bool getItemUniqueId(string ifcGuidValue, ref string itemUniqueId)
         {
-            System.Guid ifcId;
-
             bool success;
 
             if (!string.IsNullOrEmpty(ifcGuidValue))
             {
                 try
                 {
-                    ifcId = IfcGuidConverter.FromIfcGUID(ifcGuidValue);
-                    itemUniqueId = ifcId.ToString();
+                    itemUniqueId = IfcGuidConverter.FromIfcGUID(ifcGuidValue).ToString();
                     success = true;
                 }
                 catch
@@ -835,7 +831,7 @@ namespace TaldaRia
                 if (!isShared)
                 {
                     // must be base on blend fragment
-                    meshIds.Add(exporter.MakeGuidFromText((itemId.ToString() + "mesh")));
+                    meshIds.Add(exporter.MakeGuidFromText(itemId.ToString() + "mesh"));
                 }
 
                 bool anyInstancingMesh = false;
